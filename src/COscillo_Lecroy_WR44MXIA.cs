@@ -67,6 +67,9 @@ namespace DorbeMex
 
             p = 0;
             m_mbSession.Write("C" + channel + ":WF? DAT1;");
+            // The reply starts with the 16-byte header "DAT1,#9" + 9 digits, which holds no
+            // samples.
+            int start = 16;
             try
             {
                 // The loop ends only when a read throws. The catch then logs, and the samples
@@ -74,7 +77,7 @@ namespace DorbeMex
                 while (true)
                 {
                     byte[] data = m_mbSession.ReadByteArray();
-                    for (int j = 0; j < data.Length; j++)
+                    for (int j = start; j < data.Length; j++)
                     {
 
                         // A trailing odd byte in a read has no partner and is skipped, while p
@@ -90,6 +93,7 @@ namespace DorbeMex
                         }
 
                     }
+                    start = 0;
                 }
             }
             catch (Exception ex)
