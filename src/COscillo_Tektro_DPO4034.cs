@@ -107,8 +107,7 @@ namespace DorbeMex
         /// <param name="source">Number of the source for the next measurements.</param>
         public override void ConfigureMeasurementSource(int source)
         {
-            // The source parameter is ignored. The measurement source is always set to CH2.
-            m_mbSession.Write("MEASU:IMM:SOU CH2"); // to do that, oscillo must know the channel where signal comes in.
+            m_mbSession.Write("MEASU:IMM:SOU CH" + source); // to do that, oscillo must know the channel where signal comes in.
         }
 
         /// <summary>
