@@ -63,9 +63,11 @@ namespace DorbeMex
             Array.Copy(reply, offset, data, 0, done);
             while (done < length)
             {
-                Byte[] more = m_session.ReadByteArray(length - done);
-                Array.Copy(more, 0, data, done, more.Length);
-                done += more.Length;
+                // One byte more than the block is asked for, so that its terminator is read too.
+                Byte[] more = m_session.ReadByteArray(length - done + 1);
+                Int32 count = Math.Min(more.Length, length - done);
+                Array.Copy(more, 0, data, done, count);
+                done += count;
             }
             return length;
         }

@@ -340,7 +340,7 @@ namespace ScopeSim
                 case "CURVE?":
                     Int32 start = Int32.Parse(m_settings["DATA:START"]);
                     Int32 stop = Int32.Parse(m_settings["DATA:STOP"]);
-                    reply = String.Join(",", Levels(source, TEKTRONIX_LEVELS, 127).Skip(start - 1).Take(stop - start + 1));
+                    reply = String.Join(",", Levels(source, TEKTRONIX_LEVELS, 127).Skip(start - 1).Take(stop - start + 1).Select(level => level.ToString(CultureInfo.InvariantCulture)));
                     return true;
                 case "WFMPRE:YMULT?":
                     reply = Number(m_voltsPerDiv[source] / TEKTRONIX_LEVELS);
