@@ -220,15 +220,14 @@ namespace ScopeSim
             return m_samples.Select(sample => sample[channel]);
         }
 
-        private Boolean OverRange(Int32 channel)
+        /// <summary>
+        /// The channel's MAX or else RMS, or overRange when its signal passes ±4 divisions.
+        /// </summary>
+        private String Measure(Int32 channel, String type, String overRange)
         {
-            return m_samples.Any(sample => Math.Abs(sample[channel]) > 4 * m_voltsPerDiv[channel]);
-        }
-
-        private Double Measure(Int32 channel, String type)
-        {
-            if (type == "MAX") return Signal(channel).Max();
-            return Math.Sqrt(Signal(channel).Sum(value => value * value) / m_samples.Count);
+            if (m_samples.Any(sample => Math.Abs(sample[channel]) > 4 * m_voltsPerDiv[channel])) return overRange;
+            if (type == "MAX") return Number(Signal(channel).Max());
+            return Number(Math.Sqrt(Signal(channel).Sum(value => value * value) / m_samples.Count));
         }
 
         private void Autoscale()
@@ -297,11 +296,6 @@ namespace ScopeSim
 
         private Boolean Agilent(String header, String argument, ref Object reply)
         {
-            Int32 source = Channel(":WAVEFORM:SOURCE");
-            Int32 points = m_samples.Count;
-            String kept;
-            if (m_settings.TryGetValue(":WAV:POINTS", out kept))
-                points = Math.Min(points, Int32.Parse(kept));
             switch (header)
             {
                 case ":AUTOSCALE":
@@ -309,14 +303,13 @@ namespace ScopeSim
                     return true;
                 case ":MEASURE:VRMS?":
                 case ":MEASURE:VMAX?":
-                    Int32 channel = Channel(":MEAS:SOURCE");
-                    reply = OverRange(channel) ? OVER_RANGE : Number(Measure(channel, header.Substring(10, 3)));
+                    reply = Measure(Channel(":MEAS:SOURCE"), header.Substring(10, 3), OVER_RANGE);
                     return true;
                 case ":WAV:POINTS?":
-                    reply = points.ToString(CultureInfo.InvariantCulture);
+                    reply = AgilentPoints().ToString(CultureInfo.InvariantCulture);
                     return true;
                 case ":WAV:DATA?":
-                    String values = String.Join(",", Signal(source).Take(points).Select(Number));
+                    String values = String.Join(",", Signal(Channel(":WAVEFORM:SOURCE")).Take(AgilentPoints()).Select(Number));
                     reply = "#8" + values.Length.ToString("D8") + values;
                     return true;
                 case ":WAVEFORM:XINCREMENT?":
@@ -326,16 +319,24 @@ namespace ScopeSim
             return Scale(@"^:CHAN(?:NEL)?([1-4]):SCA(?:LE)?\??$", header, argument, ref reply);
         }
 
+        /// <summary>
+        /// The smaller of :WAV:POINts and the samples held.
+        /// </summary>
+        private Int32 AgilentPoints()
+        {
+            String kept;
+            return m_settings.TryGetValue(":WAV:POINTS", out kept) ? Math.Min(m_samples.Count, Int32.Parse(kept)) : m_samples.Count;
+        }
+
         private Boolean Tektronix(String header, String argument, ref Object reply)
         {
             Int32 source = Channel("DATA:SOURCE");
             switch (header)
             {
                 case "MEASU:IMM:VAL?":
-                    Int32 channel = Channel("MEASU:IMM:SOU");
                     String type;
                     m_settings.TryGetValue("MEASU:IMM:TYP", out type);
-                    reply = OverRange(channel) ? OVER_RANGE : Number(Measure(channel, type));
+                    reply = Measure(Channel("MEASU:IMM:SOU"), type, OVER_RANGE);
                     return true;
                 case "CURVE?":
                     Int32 start = Int32.Parse(m_settings["DATA:START"]);
@@ -366,7 +367,7 @@ namespace ScopeSim
             String type = argument.ToUpperInvariant();
             if (match.Groups[2].Value == "PAVA")
             {
-                reply = type + "," + (OverRange(channel) ? "UNDEF" : Number(Measure(channel, type))) + ",OK";
+                reply = type + "," + Measure(channel, type, "UNDEF") + ",OK";
                 return true;
             }
             Byte[] block;
