@@ -6,7 +6,7 @@ namespace Example
 {
     /// <summary>
     /// Usage: mono Example.exe RESOURCE CHANNEL FILE. Measures the scope at RESOURCE and writes the
-    /// waveform of CHANNEL to FILE. Run it under a comma-decimal culture (LANG=fr_FR.UTF-8).
+    /// waveform of CHANNEL to FILE.
     /// </summary>
     class Program
     {

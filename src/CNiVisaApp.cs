@@ -160,13 +160,13 @@ namespace DorbeMex
             //to alow this full version "AGILENT TECHNOLOGIES,MSO6032A,MY52090089,6.37.2012072400"
             //or this small version -> "AGILENT TECHNOLOGIES,MSO6032A,MY52090089,6.37.2012072400"
             String[] toParse = osc_name.Split(new char[] { ',' });
-            // Same parsing as the single-argument Connect. This chain has no generic "LECROY,"
-            // branch, so LeCroy models other than WR44MXI-A are rejected here but accepted by the
-            // other overload.
+            // Same parsing and driver choice as the single-argument Connect.
             String brandName = toParse[0] + "," + toParse[1];
 
             // check if oscilloscope is supported
             if (brandName.Contains(OSCILLO_LECROY_WR44MXIA))
+                m_oscillo = new COscillo_Lecroy_WR44MXIA();
+            else if (brandName.Contains(OSCILLO_LECROY))
                 m_oscillo = new COscillo_Lecroy_WR44MXIA();
             else if (brandName.Contains(OSCILLO_TEKTRO_DPO4034))
                 m_oscillo = new COscillo_Tektro_DPO4034();
@@ -231,6 +231,7 @@ namespace DorbeMex
 
             m_mbSession.Clear();
             m_mbSession.Dispose();
+            isConnected = false;
             // This reconnects through the single-argument overload. A timeout or latency given to
             // the three-argument Connect is not kept, and the instrument is reset and reconfigured
             // again.

@@ -51,9 +51,10 @@ namespace DorbeMex
 
 
         /// <summary>
-        /// Writes one "time,value" line per sample with the values always shifted by half of (|max|
-        /// - |min|). Example: max 3 and min -1 give 3 - 1 = 2, so every value drops by 1 and the
-        /// trace spans -2..2. On any failure it logs and resets the session instead of throwing.
+        /// Writes one "time,value" line per sample with the values always shifted by half of (max +
+        /// min), which centres the trace on zero. Example: max 3 and min -1 give 2, so every value
+        /// drops by 1 and the trace spans -2..2. On any failure it logs and resets the session
+        /// instead of throwing.
         /// </summary>
         public void acquireDataAndWrite(int channel, string fileName)
         {
@@ -64,17 +65,14 @@ namespace DorbeMex
 
                 double maxVal = acquiredData[0][1];
                 double minVal = acquiredData[0][1];
-                // The scan covers only samples 0 to 1999, so peaks beyond index 1999 do not affect
-                // the offset, and a capture with fewer than 2000 points throws and ends up in the
-                // catch.
-                for (int i = 1; i < 2000; ++i)
+                for (int i = 1; i < acquiredData.Count; ++i)
                 {
                     if (acquiredData[i][1] > maxVal)
                         maxVal = acquiredData[i][1];
                     if (acquiredData[i][1] < minVal)
                         minVal = acquiredData[i][1];
                 }
-                double sum = Math.Abs(maxVal) - Math.Abs(minVal);
+                double sum = maxVal + minVal;
 
                 StreamWriter stream = new StreamWriter(fileName);
                 foreach (Double[] data in acquiredData)
@@ -114,14 +112,14 @@ namespace DorbeMex
                 {
                     double maxVal = acquiredData[0][1];
                     double minVal = acquiredData[0][1];
-                    for (int i = 1; i < 2000; ++i)
+                    for (int i = 1; i < acquiredData.Count; ++i)
                     {
                         if (acquiredData[i][1] > maxVal)
                             maxVal = acquiredData[i][1];
                         if (acquiredData[i][1] < minVal)
                             minVal = acquiredData[i][1];
                     }
-                    double sum = Math.Abs(maxVal) - Math.Abs(minVal);
+                    double sum = maxVal + minVal;
 
                     foreach (Double[] data in acquiredData)
                     {
@@ -162,14 +160,14 @@ namespace DorbeMex
 
                 double maxVal = acquiredData[0][1];
                 double minVal = acquiredData[0][1];
-                for (int i = 1; i < 2000; ++i)
+                for (int i = 1; i < acquiredData.Count; ++i)
                 {
                     if (acquiredData[i][1] > maxVal)
                         maxVal = acquiredData[i][1];
                     if (acquiredData[i][1] < minVal)
                         minVal = acquiredData[i][1];
                 }
-                double sum = Math.Abs(maxVal) - Math.Abs(minVal);
+                double sum = maxVal + minVal;
 
                 StreamWriter stream = new StreamWriter(fileName);
                 foreach (Double[] data in acquiredData)
@@ -206,14 +204,14 @@ namespace DorbeMex
                 {
                     double maxVal = acquiredData[0][1];
                     double minVal = acquiredData[0][1];
-                    for (int i = 1; i < 2000; ++i)
+                    for (int i = 1; i < acquiredData.Count; ++i)
                     {
                         if (acquiredData[i][1] > maxVal)
                             maxVal = acquiredData[i][1];
                         if (acquiredData[i][1] < minVal)
                             minVal = acquiredData[i][1];
                     }
-                    double sum = Math.Abs(maxVal) - Math.Abs(minVal);
+                    double sum = maxVal + minVal;
 
                     foreach (Double[] data in acquiredData)
                     {

@@ -12,7 +12,8 @@ namespace DorbeMex
     {
         /// <summary>
         /// Reads until the field count reaches the reported number of points, strips a
-        /// ten-character header, and parses values with comma decimals, as the other model does.
+        /// ten-character header, and parses values with fr-FR's comma decimals, as the other model
+        /// does.
         /// </summary>
         public override List<double[]> acquireDataOscillo(int channel)
         {
@@ -44,7 +45,7 @@ namespace DorbeMex
             {
                 Double[] currentPoint = new Double[2];
                 currentPoint[0] = (counter * interval);
-                currentPoint[1] = (Double.Parse(point.Replace(" ", "").Replace(".", ","), System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowExponent));
+                currentPoint[1] = (Double.Parse(point.Replace(" ", "").Replace(".", ","), System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowExponent, System.Globalization.CultureInfo.GetCultureInfo("fr-FR")));
 
                 acquiredData.Add(currentPoint);
                 counter++;
@@ -153,12 +154,12 @@ namespace DorbeMex
             double dVAl;
             System.Globalization.NumberStyles Style = System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowExponent;
             ReceivedValue = (m_mbSession.ReadString()).Replace("\n", "").Replace(".", ",").Replace(" ", "");
-            dVAl = Double.Parse(ReceivedValue, Style);
+            dVAl = Double.Parse(ReceivedValue, Style, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
             return dVAl;
         }
         /// <summary>
-        /// Rescales channel 2 to RMS/2. Readings above 50 twice in a row force a scale of 5 and a
-        /// call back into this method; after a failure there is one retry after a reset, then a
+        /// Rescales channel 2 to RMS/2. Readings above 50 twice in a row force a scale of 5 and
+        /// one more reading at that scale; after a failure there is one retry after a reset, then a
         /// throw.
         /// </summary>
         public override Double GetRMS()
@@ -177,7 +178,8 @@ namespace DorbeMex
                     {
                         m_mbSession.Write(":CHANnel2:SCAle 5");
                         Thread.Sleep(100);
-                        val = GetRMS();
+                        m_mbSession.Write(":MEASure:VRMS?");
+                        val = ReadDouble();
                         m_mbSession.Write(":CHANnel2:SCAle " + (val / 2).ToString().Replace(",", "."));
                         Thread.Sleep(100);
                         return val;
@@ -210,7 +212,8 @@ namespace DorbeMex
                         {
                             m_mbSession.Write(":CHANnel2:SCAle 5");
                             Thread.Sleep(100);
-                            val = GetRMS();
+                            m_mbSession.Write(":MEASure:VRMS?");
+                            val = ReadDouble();
                             m_mbSession.Write(":CHANnel2:SCAle " + (val / 2).ToString().Replace(",", "."));
                             Thread.Sleep(100);
                             return val;

@@ -48,9 +48,9 @@ namespace DorbeMex
             {
                 Double[] currentPoint = new Double[2];
                 currentPoint[0] = (counter * interval);
-                // Dots are turned into commas before parsing, so parsing only works under a
-                // culture that uses a comma for decimals.
-                currentPoint[1] = ( Double.Parse(point.Replace(" ", "").Replace(".", ","), System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowExponent) );
+                // Dots are turned into commas, and the parse uses fr-FR's comma decimal whatever
+                // the current culture is.
+                currentPoint[1] = ( Double.Parse(point.Replace(" ", "").Replace(".", ","), System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowExponent, System.Globalization.CultureInfo.GetCultureInfo("fr-FR")) );
 
                 acquiredData.Add(currentPoint);
                 counter++;
@@ -167,13 +167,12 @@ namespace DorbeMex
             // Removes newlines and spaces, and turns dots into commas for the same comma-decimal
             // parsing as the waveform values.
             ReceivedValue = (m_mbSession.ReadString()).Replace("\n", "").Replace(".", ",").Replace(" ", "");
-            dVAl = Double.Parse(ReceivedValue, Style);
+            dVAl = Double.Parse(ReceivedValue, Style, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
             return dVAl;
         }
         /// <summary>
         /// Always rescales channel 2 to RMS/2. A reading above 50 is read again. If it is still
-        /// above 50, the scale is set to 5 and the method calls itself; that recursion does not
-        /// stop while the readings stay above 50.
+        /// above 50, the scale is set to 5 and channel 2 is measured once more at that scale.
         /// </summary>
         public override Double GetRMS()
         {
@@ -191,7 +190,8 @@ namespace DorbeMex
                     {
                         m_mbSession.Write(":CHANnel2:SCAle 5");
                         Thread.Sleep(100);
-                        val = GetRMS();
+                        m_mbSession.Write(":MEASure:VRMS?");
+                        val = ReadDouble();
                         m_mbSession.Write(":CHANnel2:SCAle " + (val / 2).ToString().Replace(",", "."));
                         Thread.Sleep(100);
                         return val;
@@ -226,7 +226,8 @@ namespace DorbeMex
                         {
                             m_mbSession.Write(":CHANnel2:SCAle 5");
                             Thread.Sleep(100);
-                            val = GetRMS();
+                            m_mbSession.Write(":MEASure:VRMS?");
+                            val = ReadDouble();
                             m_mbSession.Write(":CHANnel2:SCAle " + (val / 2).ToString().Replace(",", "."));
                             Thread.Sleep(100);
                             return val;

@@ -297,20 +297,20 @@ namespace DorbeMex
                 }
 				read += val[i];
             }
-			// Dots become commas before parsing with the current culture, so the parse expects a
-			// comma decimal separator.
+			// Dots become commas before parsing with fr-FR's comma decimal separator, whatever the
+			// current culture is.
 			read = read.Replace(".", ",");
 			// Callers' 50 checks treat this Double.MaxValue as out of range.
 			if (read.Contains("UNDEF")) {
 				return Double.MaxValue;
 			}
-			return Double.Parse(read, style);
+			return Double.Parse(read, style, CultureInfo.GetCultureInfo("fr-FR"));
         }
 
         /// <summary>
         /// Measures C2 RMS and sets C2 volts/div to half of it. A reading over 50 is queried once
-        /// more. If it is still over 50, the scale goes to 5 and GetRMS recurses, and each level
-        /// writes its own VDIV.
+        /// more. If it is still over 50, the scale goes to 5 and C2 is measured once more, and
+        /// VDIV follows that reading unless it is over 50 too.
         /// </summary>
         public override double GetRMS()
         {
@@ -330,8 +330,9 @@ namespace DorbeMex
 
                         m_mbSession.Write("C2:VDIV 5");
                         WaitUntilIsReady();
-                        val = GetRMS();
-                        if (val > 50)
+                        m_mbSession.Write("C2:PAVA? RMS;");
+                        val = ReadDouble();
+                        if (val <= 50)
                         {
                             m_mbSession.Write("C2:VDIV " + (val/2).ToString().Replace(",", "."));
                         }
@@ -369,8 +370,9 @@ namespace DorbeMex
 
                             m_mbSession.Write("C2:VDIV 5");
                             WaitUntilIsReady();
-                            val = GetRMS();
-                            if (val > 50)
+                            m_mbSession.Write("C2:PAVA? RMS;");
+                            val = ReadDouble();
+                            if (val <= 50)
                             {
                                 m_mbSession.Write("C2:VDIV " + (val / 2).ToString().Replace(",", "."));
                             }

@@ -91,10 +91,10 @@ namespace DorbeMex
             {
                 double[] pt = new double[2];
                 pt[0] = (double)timestepMultiplicationFactor * index;    // scalling the value
-                // Points are replaced by commas because parsing uses the current culture. This
-                // assumes a culture whose decimal separator is a comma, and the result depends on
-                // that culture. For example, a raw value of 25 with YMULT = 0.004 gives 0.1 V.
-                pt[1] = (double)(Double.Parse(strNb.Replace(" ", "").Replace(".", ","), NumberStyle) * voltageMultiplicationFactor); // scalling the value
+                // Points are replaced by commas because parsing uses fr-FR's comma decimal,
+                // whatever the current culture is. For example, a raw value of 25 with YMULT =
+                // 0.004 gives 0.1 V.
+                pt[1] = (double)(Double.Parse(strNb.Replace(" ", "").Replace(".", ","), NumberStyle, System.Globalization.CultureInfo.GetCultureInfo("fr-FR")) * voltageMultiplicationFactor); // scalling the value
                 result.Add(pt);
                 index++;
             }
@@ -291,10 +291,10 @@ namespace DorbeMex
                                                             System.Globalization.NumberStyles.AllowDecimalPoint |
                                                             System.Globalization.NumberStyles.AllowThousands |
                                                             System.Globalization.NumberStyles.AllowExponent;
-            // The string is normalized to a comma decimal with no spaces or newline. This depends
-            // on the current culture in the same way as the curve parsing.
+            // The string is normalized to a comma decimal with no spaces or newline, and parsed
+            // with fr-FR in the same way as the curve.
             sValue = m_mbSession.ReadString().Replace("\n", "").Replace(".", ",").Replace(" ", "");
-            return double.Parse(sValue, NumberStyle);
+            return double.Parse(sValue, NumberStyle, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
         }
 
         /// <summary>
@@ -329,12 +329,13 @@ namespace DorbeMex
 
                     if (value > 50.0)
                     {
-                        // Sets the scale to 5 V/div and measures again by recursion. The recursion
-                        // has no depth limit, so a reading that stays above 50 V keeps recursing.
+                        // Sets the scale to 5 V/div and measures once more; the scale follows that
+                        // reading unless it is above 50 V too.
                         m_mbSession.Write("CH2:SCA 5");
                         WaitUntilIsReady();
-                        value = GetRMS();
-                        if (value > 50.0)
+                        m_mbSession.Write("MEASU:IMM:VAL?");
+                        value = ReadDouble();
+                        if (value <= 50.0)
                         {
                             m_mbSession.Write("CH2:SCA " + (value / 2.0).ToString().Replace(",", "."));
                         }
@@ -381,8 +382,9 @@ namespace DorbeMex
                         {
                             m_mbSession.Write("CH2:SCA 5");
                             WaitUntilIsReady();
-                            value = GetRMS();
-                            if (value > 50.0)
+                            m_mbSession.Write("MEASU:IMM:VAL?");
+                            value = ReadDouble();
+                            if (value <= 50.0)
                             {
                                 m_mbSession.Write("CH2:SCA " + (value / 2.0).ToString().Replace(",", "."));
                             }

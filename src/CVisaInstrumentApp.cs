@@ -80,7 +80,7 @@ namespace DorbeMex
 
                 // Skips the first 16 bytes. The i++ below makes each pass advance by one two-byte
                 // sample.
-                for (int i = 16; i < data.Length-2; i++)
+                for (int i = 16; i < data.Length-1; i++)
                 {
                     byte[] temp = { data[i], data[i + 1] };
                     write.WriteLine((BitConverter.ToInt16(temp, 0) * gainV).ToString());

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace DorbeMex.Tests
@@ -34,8 +35,12 @@ namespace DorbeMex.Tests
         [InlineData(AGILENT_6032, 1e-5)]
         [InlineData(TEKTRONIX, 1.0 / 25)]
         [InlineData(LECROY, 0.6 / 8192)]
-        public void CaptureWritesTheWaveform(String identity, Double step)
+        [InlineData(AGILENT_7054, 1e-5, "en-US")]
+        [InlineData(AGILENT_6032, 1e-5, "en-US")]
+        [InlineData(TEKTRONIX, 1.0 / 25, "en-US")]
+        public void CaptureWritesTheWaveform(String identity, Double step, String culture = "fr-FR")
         {
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
             List<Double[]> samples = Wave(COUNT);
             // Channel 1 spans -1.2 V to 1.8 V: the centred forms shift it by (1.8 - 1.2) / 2.
             Double shift = 0.3;
@@ -67,18 +72,17 @@ namespace DorbeMex.Tests
         [Fact]
         public void FailedCaptureWritesNothing()
         {
-            // Fewer than 2000 points: no file, and the session is reset.
-            CNiVisaApp.Connect(StartScope(AGILENT_7054, Wave(100)), 300, 0);
+            // No samples: no file, and the session is reset.
+            CNiVisaApp.Connect(StartScope(AGILENT_7054, Wave(0)), 300, 0);
             String file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             CNiVisaApp.acquireDataAndWrite(1, file);
             Assert.False(File.Exists(file));
             Assert.Equal(2, Received("*IDN?"));
 
-            // No samples at all: the capture fails, and the pending reply is cleared.
-            CNiVisaApp.Connect(StartScope(AGILENT_7054, Wave(0)), 300, 0);
+            // Without the reset, the pending reply is cleared.
             Assert.Equal(0, CNiVisaApp.acquireWriteNoReset(1, file));
             Assert.Equal("1", Setting("*OPC?"));
-            Assert.Equal(1, Received("*IDN?"));
+            Assert.Equal(2, Received("*IDN?"));
             CNiVisaApp.Close();
         }
     }

@@ -42,12 +42,11 @@ namespace DorbeMex.Tests
             Exception ex = Record.Exception(() => CNiVisaApp.Connect(StartScope("ACME,SCOPE1,1,1", Wave(10))));
             Assert.Equal("Oscilloscope not supported", ex.Message);
 
-            // Only the one-argument overload takes LeCroy models other than the WR44MXI-A.
+            // Both overloads take LeCroy models other than the WR44MXI-A.
             String otherLecroy = StartScope("LECROY,WAVERUNNER 6Zi,1,1", Wave(10));
             CNiVisaApp.Connect(otherLecroy);
-            Assert.Equal(1, Received("ASET"));
-            ex = Record.Exception(() => CNiVisaApp.Connect(otherLecroy, 500, 0));
-            Assert.Equal("Oscilloscope not supported", ex.Message);
+            CNiVisaApp.Connect(otherLecroy, 500, 0);
+            Assert.Equal(2, Received("ASET"));
 
             ex = Record.Exception(() => CNiVisaApp.Connect("TCPIP0::127.0.0.1::" + FreePort() + "::SOCKET"));
             Assert.Equal("Oscilloscope connection problem", ex.Message);

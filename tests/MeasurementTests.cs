@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace DorbeMex.Tests
@@ -17,8 +19,10 @@ namespace DorbeMex.Tests
         [InlineData(AGILENT_6032, ":CHANnel2:SCAle", ":MEAS:SOURCE?", "CHAN2")]
         [InlineData(TEKTRONIX, "CH2:SCA", "MEASU:IMM:SOU?", "CH2")]
         [InlineData(LECROY, "C2:VDIV", null, null)]
-        public void GetRMSRescalesChannel2AndGetVMAXReadsChannel1(String identity, String scale, String source, String restedSource)
+        [InlineData(LECROY, "C2:VDIV", null, null, "en-US")]
+        public void GetRMSRescalesChannel2AndGetVMAXReadsChannel1(String identity, String scale, String source, String restedSource, String culture = "fr-FR")
         {
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
             CNiVisaApp.Connect(StartScope(identity, m_samples), 500, 0);
             Assert.Equal(Rms(2), CNiVisaApp.GetRMS(), 4);
             Assert.Equal(Rms(2) / 2, Number(scale + "?"), 4);
@@ -32,6 +36,22 @@ namespace DorbeMex.Tests
 
             Assert.Equal(m_samples.Max(sample => sample[1]), CNiVisaApp.GetVMAX(1), 4);
             if (source != null) Assert.Equal(restedSource, Setting(source));
+            CNiVisaApp.Close();
+        }
+
+        [Theory]
+        [InlineData(AGILENT_7054, ":CHANnel2:SCAle")]
+        [InlineData(AGILENT_6032, ":CHANnel2:SCAle")]
+        [InlineData(TEKTRONIX, "CH2:SCA")]
+        [InlineData(LECROY, "C2:VDIV")]
+        public void GetRMSStillOverRangeAtFiveVoltsPerDivIsReturned(String identity, String scale)
+        {
+            // Channel 2 passes ±4 divisions at 0.1 V/div and still at 5 V/div.
+            CNiVisaApp.Connect(StartScope(identity, Samples(1000, i => 0, i => 30 * Math.Sin(i * Math.PI / 50))), 500, 0);
+            CNiVisaApp.SendCommand(scale + " 0.1", false);
+            Int32 fiveVoltsPerDiv = Received(scale + " 5");
+            Assert.True(CNiVisaApp.GetRMS() > 50);
+            Assert.Equal(fiveVoltsPerDiv + 1, Received(scale + " 5"));
             CNiVisaApp.Close();
         }
 

@@ -18,8 +18,8 @@ namespace DorbeMex.Tests
     public class CNiVisaAppCollection { }
 
     /// <summary>
-    /// The drivers turn '.' into ',' before parsing, so every test runs under fr-FR. Each stand-in
-    /// scope that a test starts is stopped after it.
+    /// Every test runs under fr-FR, the culture the drivers were written for, unless it sets
+    /// another. Each stand-in scope that a test starts is stopped after it.
     /// </summary>
     public abstract class ScopeTest : IDisposable
     {
