@@ -225,7 +225,7 @@ namespace ScopeSim
         /// </summary>
         private String Measure(Int32 channel, String type, String overRange)
         {
-            if (m_samples.Any(sample => Math.Abs(sample[channel]) > 4 * m_voltsPerDiv[channel])) return overRange;
+            if (Signal(channel).Any(value => Math.Abs(value) > 4 * m_voltsPerDiv[channel])) return overRange;
             if (type == "MAX") return Number(Signal(channel).Max());
             return Number(Math.Sqrt(Signal(channel).Sum(value => value * value) / m_samples.Count));
         }
