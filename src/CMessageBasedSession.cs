@@ -38,10 +38,9 @@ namespace DorbeMex
 
         public System.Int32 Timeout
         {
-            // Timeout is declared on the Session base type, hence the cast. The value is in
-            // milliseconds.
-            get { return ((NationalInstruments.VisaNS.Session)m_delegate).Timeout; }
-            set { ((NationalInstruments.VisaNS.Session)m_delegate).Timeout = value; }
+            // The value is in milliseconds.
+            get { return m_delegate.Timeout; }
+            set { m_delegate.Timeout = value; }
         }
 
         public System.Int32 DefaultBufferSize
@@ -255,7 +254,7 @@ namespace DorbeMex
 
         public void Dispose()
         {
-            ((NationalInstruments.VisaNS.Session)m_delegate).Dispose();
+            m_delegate.Dispose();
         }
     }
 }
