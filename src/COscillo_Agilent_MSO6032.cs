@@ -103,7 +103,7 @@ namespace DorbeMex
             m_mbSession.Write(":CHANnel2:DISPLAY 0");
             m_mbSession.Write(":TIMebase:RANGe " + timeBaseRange);
             m_mbSession.Write(":CHAN1:DISPLAY 1");
-            m_mbSession.Write(":CHAN1:SCAle " + amplitude.ToString().Replace(',', '.'));
+            m_mbSession.Write(":CHAN1:SCAle " + amplitude.Replace(',', '.'));
 
             m_mbSession.Write(":TRIG:SOURCE EXT");
             m_mbSession.Write(":TRIG:slope NEG");
@@ -127,7 +127,7 @@ namespace DorbeMex
 
             m_mbSession.Write(":CHANnel1:DISPLAY 0");
             m_mbSession.Write(":CHANnel2:DISPLAY 1");
-            m_mbSession.Write(":CHANnel2:SCAle " + amplitude.ToString().Replace(',', '.'));
+            m_mbSession.Write(":CHANnel2:SCAle " + amplitude.Replace(',', '.'));
             m_mbSession.Write(":TIMebase:RANGe " + timeBaseRange);
 
             Thread.Sleep(m_timeout);

@@ -86,7 +86,7 @@ namespace DorbeMex
                         if (j + 1 != data.Length)
                         {
                             byte[] temp = { data[j], data[j + 1] };
-                            double[] tab = { (double)gainH * (double)p, BitConverter.ToInt16(temp, 0) * gainV };
+                            double[] tab = { (double)gainH * p, BitConverter.ToInt16(temp, 0) * gainV };
                             ret.Add(tab);
                             p++;
                             j++;
@@ -188,7 +188,7 @@ namespace DorbeMex
             m_mbSession.Write("C1:TRA ON");
             m_mbSession.Write("C2:TRA OFF");
             m_mbSession.Write("TDIV " + timeBaseRange + ";");
-            m_mbSession.Write("C1:VDIV " + amplitude.ToString().Replace(",", ".") + ";");
+            m_mbSession.Write("C1:VDIV " + amplitude.Replace(",", ".") + ";");
             m_mbSession.Write("MSIZ 10000;");
             m_mbSession.Write("TRSE EDGE,SR,C3");
             m_mbSession.Write("C3:VDIV 2;");
@@ -223,7 +223,7 @@ namespace DorbeMex
 
             m_mbSession.Write("C1:TRA OFF");
             m_mbSession.Write("C2:TRA ON");
-            m_mbSession.Write("C2:VDIV " + amplitude.ToString().Replace(',', '.') + ";");
+            m_mbSession.Write("C2:VDIV " + amplitude.Replace(',', '.') + ";");
             m_mbSession.Write("TDIV " + timeBaseRange + ";");
             WaitUntilIsReady();
             Thread.Sleep(m_timeout);

@@ -90,11 +90,11 @@ namespace DorbeMex
             foreach (string strNb in split_str)
             {
                 double[] pt = new double[2];
-                pt[0] = (double)timestepMultiplicationFactor * index;    // scalling the value
+                pt[0] = timestepMultiplicationFactor * index;    // scalling the value
                 // Points are replaced by commas because parsing uses fr-FR's comma decimal,
                 // whatever the current culture is. For example, a raw value of 25 with YMULT =
                 // 0.004 gives 0.1 V.
-                pt[1] = (double)(Double.Parse(strNb.Replace(" ", "").Replace(".", ","), NumberStyle, System.Globalization.CultureInfo.GetCultureInfo("fr-FR")) * voltageMultiplicationFactor); // scalling the value
+                pt[1] = Double.Parse(strNb.Replace(" ", "").Replace(".", ","), NumberStyle, System.Globalization.CultureInfo.GetCultureInfo("fr-FR")) * voltageMultiplicationFactor; // scalling the value
                 result.Add(pt);
                 index++;
             }
@@ -189,7 +189,7 @@ namespace DorbeMex
             m_mbSession.Write("SELECT:CH1 ON");     // show channel 1
             m_mbSession.Write("SELECT:CH2 OFF");    // hide channel 2
             m_mbSession.Write("HORI:SCA " + timeBaseRange);     // horizontal scale - time range for a full screen display
-            m_mbSession.Write("CH1:SCA " + amplitude.ToString().Replace(",", "."));
+            m_mbSession.Write("CH1:SCA " + amplitude.Replace(",", "."));
             // config input trigger using the external input
             m_mbSession.Write("TRIG:A:EDGE:SOURCE EXT");  // input signal is trigger
             m_mbSession.Write("TRIG:A:EDGE:SLOPE FALL");  // trigger on falling edge
@@ -217,7 +217,7 @@ namespace DorbeMex
             m_mbSession.Write("SELECT:CH2 ON");    // show channel 2
             // The amplitude string is sent as given, apart from swapping commas for points. No
             // range checks are done.
-            m_mbSession.Write("CH2:SCA " + amplitude.ToString().Replace(',', '.'));
+            m_mbSession.Write("CH2:SCA " + amplitude.Replace(',', '.'));
             m_mbSession.Write("HORI:SCA " + timeBaseRange);     // horizontal scale - time range for a full screen display
             WaitUntilIsReady();
             Thread.Sleep(m_timeout);

@@ -279,10 +279,10 @@ namespace DorbeMex
             // above.
             for (int i = 0; i < 1000; i += 50)
             {
-                timeValue = ((float)i - waveXref) * waveXinc + waveXorigin;
+                timeValue = (i - waveXref) * waveXinc + waveXorigin;
                 // Example: byte 150 with YREFerence 128, YINCrement 0.02 and YORigin 0 gives 0.44
                 // V.
-                voltageValue = ((float)dataBuffer[i] - waveYref) * waveYinc + waveYorigin;
+                voltageValue = (dataBuffer[i] - waveYref) * waveYinc + waveYorigin;
                 Console.WriteLine("Data point {0:d} = {1:f2} Volts at {2:f10} Seconds", i, voltageValue, timeValue);
             }
 
@@ -296,8 +296,8 @@ namespace DorbeMex
             // writes time and voltage data for each data point to file
             for (int i = 0; i < 1000; i++)
             {
-                timeValue = ((float)i - waveXref) * waveXinc + waveXorigin;
-                voltageValue = ((float)dataBuffer[i] - waveYref) * waveYinc + waveYorigin;
+                timeValue = (i - waveXref) * waveXinc + waveXorigin;
+                voltageValue = (dataBuffer[i] - waveYref) * waveYinc + waveYorigin;
                 waveFile.WriteLine("{0:E}, {1:f6}", timeValue, voltageValue);
             }
             waveFile.Close();
