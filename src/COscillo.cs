@@ -60,8 +60,7 @@ namespace DorbeMex
         {
             try
             {
-                List<Double[]> acquiredData = new List<double[]>();
-                acquiredData = acquireDataOscillo(channel);
+                List<Double[]> acquiredData = acquireDataOscillo(channel);
 
                 double maxVal = acquiredData[0][1];
                 double minVal = acquiredData[0][1];
@@ -102,8 +101,7 @@ namespace DorbeMex
         {
             try
             {
-                List<Double[]> acquiredData = new List<double[]>();
-                acquiredData = acquireDataOscillo(channel);
+                List<Double[]> acquiredData = acquireDataOscillo(channel);
                 // The file is created before the center check, so it exists even when the min/max
                 // scan then fails.
                 StreamWriter stream = new StreamWriter(fileName);
@@ -155,8 +153,7 @@ namespace DorbeMex
         {
             try
             {
-                List<Double[]> acquiredData = new List<double[]>();
-                acquiredData = acquireDataOscillo(channel);
+                List<Double[]> acquiredData = acquireDataOscillo(channel);
 
                 double maxVal = acquiredData[0][1];
                 double minVal = acquiredData[0][1];
@@ -196,8 +193,7 @@ namespace DorbeMex
         {
             try
             {
-                List<Double[]> acquiredData = new List<double[]>();
-                acquiredData = acquireDataOscillo(channel);
+                List<Double[]> acquiredData = acquireDataOscillo(channel);
                 StreamWriter stream = new StreamWriter(fileName);
 
                 if (center)
@@ -249,8 +245,7 @@ namespace DorbeMex
         {
             try
             {
-                List<Double[]> acquiredData = new List<double[]>();
-                acquiredData = acquireDataOscillo(channel);
+                List<Double[]> acquiredData = acquireDataOscillo(channel);
 
                 StreamWriter stream = new StreamWriter(fileName);
                 foreach (Double[] data in acquiredData)
@@ -267,7 +262,6 @@ namespace DorbeMex
                     CLogApplication.Write("EXCEPTION acquireWriteNoReset(int,string) : " + ex.InnerException.ToString() + "\r\n" + ex.StackTrace);
                 else
                     CLogApplication.Write("EXCEPTION acquireWriteNoReset(int,string) : " + ex.StackTrace);
-                string excepStr = ex.Message;
                 m_mbSession.Clear();
             }
             return 0;

@@ -150,12 +150,9 @@ namespace DorbeMex
 
         public override Double ReadDouble()
         {
-            string ReceivedValue = "";
-            double dVAl;
             System.Globalization.NumberStyles Style = System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowExponent;
-            ReceivedValue = (m_mbSession.ReadString()).Replace("\n", "").Replace(".", ",").Replace(" ", "");
-            dVAl = Double.Parse(ReceivedValue, Style, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
-            return dVAl;
+            string ReceivedValue = (m_mbSession.ReadString()).Replace("\n", "").Replace(".", ",").Replace(" ", "");
+            return Double.Parse(ReceivedValue, Style, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
         }
         /// <summary>
         /// Rescales channel 2 to RMS/2. Readings above 50 twice in a row force a scale of 5 and

@@ -161,14 +161,11 @@ namespace DorbeMex
 
         public override Double ReadDouble()
         {
-            string ReceivedValue = "";
-            double dVAl;
             System.Globalization.NumberStyles Style = System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowExponent;
             // Removes newlines and spaces, and turns dots into commas for the same comma-decimal
             // parsing as the waveform values.
-            ReceivedValue = (m_mbSession.ReadString()).Replace("\n", "").Replace(".", ",").Replace(" ", "");
-            dVAl = Double.Parse(ReceivedValue, Style, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
-            return dVAl;
+            string ReceivedValue = (m_mbSession.ReadString()).Replace("\n", "").Replace(".", ",").Replace(" ", "");
+            return Double.Parse(ReceivedValue, Style, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
         }
         /// <summary>
         /// Always rescales channel 2 to RMS/2. A reading above 50 is read again. If it is still

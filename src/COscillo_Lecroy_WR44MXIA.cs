@@ -65,7 +65,6 @@ namespace DorbeMex
             // Multiplies the running sample count p to give each time value.
             float gainH = BitConverter.ToSingle(dataoct, 0);
 
-            p = 0;
             m_mbSession.Write("C" + channel + ":WF? DAT1;");
             // The reply starts with the 16-byte header "DAT1,#9" + 9 digits, which holds no
             // samples.

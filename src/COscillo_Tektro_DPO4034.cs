@@ -283,7 +283,6 @@ namespace DorbeMex
         /// <returns>The readed value.</returns>
         public override double ReadDouble()
         {
-            string sValue = "";
             System.Globalization.NumberStyles NumberStyle = System.Globalization.NumberStyles.AllowLeadingWhite |
                                                             System.Globalization.NumberStyles.AllowTrailingWhite |
                                                             System.Globalization.NumberStyles.AllowLeadingSign |
@@ -293,7 +292,7 @@ namespace DorbeMex
                                                             System.Globalization.NumberStyles.AllowExponent;
             // The string is normalized to a comma decimal with no spaces or newline, and parsed
             // with fr-FR in the same way as the curve.
-            sValue = m_mbSession.ReadString().Replace("\n", "").Replace(".", ",").Replace(" ", "");
+            string sValue = m_mbSession.ReadString().Replace("\n", "").Replace(".", ",").Replace(" ", "");
             return double.Parse(sValue, NumberStyle, System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
         }
 
