@@ -16,8 +16,8 @@ namespace DorbeMex
         /// </summary>
         static public bool Enabled = false;
         static private string m_file;
-        private static byte[] bytes = ASCIIEncoding.ASCII.GetBytes("KEY-HERE");   // define the private key, must be 8 bytes 
-        private static byte[] bytes2 = ASCIIEncoding.ASCII.GetBytes("IV--HERE");  // define the initializ. vect., must be 8 bytes 
+        private static byte[] m_key = ASCIIEncoding.ASCII.GetBytes("KEY-HERE");   // define the private key, must be 8 bytes 
+        private static byte[] m_iv = ASCIIEncoding.ASCII.GetBytes("IV--HERE");  // define the initializ. vect., must be 8 bytes 
 
         static public void Initialize()
         {
@@ -37,7 +37,7 @@ namespace DorbeMex
 
                 DESCryptoServiceProvider cryptoProvider = new DESCryptoServiceProvider();  // create provider 
                 MemoryStream memoryStream = new MemoryStream(); // create stream for writing
-                CryptoStream cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateEncryptor(bytes, bytes2), CryptoStreamMode.Write);
+                CryptoStream cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateEncryptor(m_key, m_iv), CryptoStreamMode.Write);
                 StreamWriter writer = new StreamWriter(cryptoStream);
                 writer.Write(originalString);   // write string into stream
                 writer.Flush();

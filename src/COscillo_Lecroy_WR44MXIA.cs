@@ -31,14 +31,14 @@ namespace DorbeMex
             // the next read.
             ReadDouble();
             m_mbSession.Write("C" + channel + ":WF? DESC;");
-            byte[] data2 = m_mbSession.ReadByteArray();
+            byte[] descriptor = m_mbSession.ReadByteArray();
 
             // index ends just past the first "#9" in the descriptor; the float fields below are
             // read at fixed offsets from there.
             int index = 0;
-            for (int j = 0; j < data2.Length; j++)
+            for (int j = 0; j < descriptor.Length; j++)
             {
-                if (data2[j] == '#' && data2[j + 1] == '9')
+                if (descriptor[j] == '#' && descriptor[j + 1] == '9')
                 {
                     index = j + 2;
                     break;
@@ -50,18 +50,18 @@ namespace DorbeMex
             byte[] dataoct = new byte[4];
 
 
-            dataoct[0] = data2[index + 165];
-            dataoct[1] = data2[index + 166];
-            dataoct[2] = data2[index + 167];
-            dataoct[3] = data2[index + 168];
+            dataoct[0] = descriptor[index + 165];
+            dataoct[1] = descriptor[index + 166];
+            dataoct[2] = descriptor[index + 167];
+            dataoct[3] = descriptor[index + 168];
             // BitConverter reads these four bytes in host byte order. The result scales every
             // sample value.
             float gainV = BitConverter.ToSingle(dataoct, 0);
 
-            dataoct[0] = data2[index + 185];
-            dataoct[1] = data2[index + 186];
-            dataoct[2] = data2[index + 187];
-            dataoct[3] = data2[index + 188];
+            dataoct[0] = descriptor[index + 185];
+            dataoct[1] = descriptor[index + 186];
+            dataoct[2] = descriptor[index + 187];
+            dataoct[3] = descriptor[index + 188];
             // Multiplies the running sample count p to give each time value.
             float gainH = BitConverter.ToSingle(dataoct, 0);
 

@@ -51,12 +51,12 @@ namespace DorbeMex
                 MessageBasedSession mbSession = (MessageBasedSession)(NationalInstruments.VisaNS.ResourceManager.GetLocalManager().Open("TCPIP0::192.168.106.145::INSTR"));
                 mbSession.Write("CFMT DEF9,WORD,BIN;");
                 mbSession.Write("C2:WF? DESC;");
-                byte[] data2 = mbSession.ReadByteArray();
+                byte[] descriptor = mbSession.ReadByteArray();
 
                 int index = 0;
-                for (int i = 0; i < data2.Length; i++)
+                for (int i = 0; i < descriptor.Length; i++)
                 {
-                    if (data2[i] == '#' && data2[i + 1] == '9')
+                    if (descriptor[i] == '#' && descriptor[i + 1] == '9')
                     {
                         index = i + 2;
                         break;
@@ -67,10 +67,10 @@ namespace DorbeMex
                 byte[] dataoct = new byte[4];
                 // 9 + 156 gives the same offset past "#9", 165, that acquireDataOscillo uses for
                 // its vertical factor.
-                dataoct[0] = data2[index + 9 + 156];
-                dataoct[1] = data2[index + 9 + 157];
-                dataoct[2] = data2[index + 9 + 158];
-                dataoct[3] = data2[index + 9 + 159];
+                dataoct[0] = descriptor[index + 9 + 156];
+                dataoct[1] = descriptor[index + 9 + 157];
+                dataoct[2] = descriptor[index + 9 + 158];
+                dataoct[3] = descriptor[index + 9 + 159];
                 float gainV = BitConverter.ToSingle(dataoct, 0);
                 Console.WriteLine("vertical gain : " + gainV);
                 mbSession.Write("C2:WF? DAT1;");
